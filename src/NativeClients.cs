@@ -1,0 +1,19 @@
+namespace Calrobex;
+
+/// <summary>
+/// Bytes is nullable, unlike part sizes.
+/// </summary>
+internal sealed record NativeRun(string Id, string Status, string Sha256, long? Bytes);
+
+internal sealed record NativePart(int Seq, string Sha256, int Bytes);
+
+/// <summary>
+/// One page of uploaded parts; NextAfter is nullable, so no cursor may follow.
+/// </summary>
+internal sealed record NativeChunks(NativePart[] Chunks, int? NextAfter);
+
+internal sealed record NativeJob(string Status);
+
+internal sealed record NativeProcessing(NativeJob Job);
+
+internal sealed record EmptyReply;

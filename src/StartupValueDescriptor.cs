@@ -1,0 +1,17 @@
+namespace Calrobex;
+
+enum StartupValueKind{String,ExpandString,MultiString,Dword,Binary,None,Other}
+enum StartupRegistration{Missing,Owned,Foreign}
+
+static class StartupValueDescriptor
+{
+    /// <summary>
+    /// Owned only for a plain string value equal to expected by ordinal comparison; any other kind,
+    /// including ExpandString, is Foreign.
+    /// </summary>
+    public static StartupRegistration Classify(bool exists,StartupValueKind kind,
+        object?value,string expected)=>!exists?StartupRegistration.Missing
+        :kind==StartupValueKind.String&&value is string actual&&
+            string.Equals(actual,expected,StringComparison.Ordinal)
+            ?StartupRegistration.Owned:StartupRegistration.Foreign;
+}
