@@ -26,6 +26,30 @@ internal sealed class AutostartPolicy(DesktopPreferencesStore preferences, IStar
     }
 
     /// <summary>
+    /// Runs at every start: a first start by the user records the default, on; a saved choice
+    /// brings a missing or own entry in line with it, and a foreign entry is left alone.
+    /// </summary>
+    public void Initialize(bool background) {
+        if (command is null) {
+            return;
+        }
+
+        if (preferences.Value.AutostartRequested is not { } requested) {
+            if (!background) {
+                SetRequested(true);
+            }
+            return;
+        }
+
+        var registration = entry.Read(command);
+        if (requested && registration == StartupRegistration.Missing) {
+            entry.Enable(command);
+        } else if (!requested && registration == StartupRegistration.Owned) {
+            entry.Disable(command);
+        }
+    }
+
+    /// <summary>
     /// Returns null unless this is the production build running from the per-user install path,
     /// e.g. LocalAppData\Programs\CALROBEX\CALROBEX.Windows.exe; path comparison ignores case.
     /// </summary>

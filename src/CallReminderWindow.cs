@@ -133,7 +133,7 @@ internal sealed class CallReminderWindow : Form
         // Placed in the bottom-right of the screen under the cursor, 12 DPI-scaled pixels in, but
         // never past the working area's top-left.
         var area = Screen.FromPoint(Cursor.Position).WorkingArea;
-        int margin = (int)Math.Ceiling(12 * DeviceDpi / 96f);
+        int margin = (int)Math.Ceiling(12 * this.DeviceDpi / 96f);
         Location = new Point(Math.Max(area.Left, area.Right - Width - margin), Math.Max(area.Top, area.Bottom - Height - margin));
     }
 

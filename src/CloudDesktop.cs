@@ -38,7 +38,7 @@ internal sealed class BoundedDesktopTransport : IDesktopTransport, IDisposable
         // here and is capped by the read loop.
         if (response.RequestMessage?.RequestUri != request.RequestUri || (response.Content.Headers.ContentLength is > 2_097_152)) throw new CloudFailure("RESPONSE_INVALID");
         var stream = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
-        await using (stream)
+        using (stream)
         {
             using var bytes = new MemoryStream();
             var buffer = new byte[16 * 1024];

@@ -20,6 +20,7 @@ internal sealed class CloudFailure(string code, int status = 0) : Exception(code
 {
     public string Code { get; } = code;
     public int Status { get; } = status;
+    public bool Server => Status >= 500;
 
     /// <summary>
     /// Unknown codes fall back to a generic message that shows the raw code, e.g. "(RATE_LIMIT)",

@@ -111,16 +111,15 @@ sealed class DesktopQueue
             // UploadId is saved before any chunk is sent, so the retry path can query the same
             // upload.
             Save(original with{State="uploading",UploadId=run.UploadId},false);
-            await using(var file=DesktopFiles.Open(Audio(original.Id),2147483648L,true,false)){
+            using(var file=DesktopFiles.Open(Audio(original.Id),2147483648L,true,false)){
                 file.Position=0;var buffer=new byte[ChunkSize];
                 for(var seq=0;seq<plan.TotalChunks;seq++){
                     // Example: the third chunk of 10,000,000 bytes is 10,000,000 - 8,388,608 =
                     // 1,611,392 bytes.
                     var byteSize=(int)Math.Min(ChunkSize,original.Bytes-(long)seq*ChunkSize);
-                    // The file is read in order, so a skipped chunk must still move the read
-                    // position. This continue does not do that, so later chunks are taken from the
-                    // skipped chunk's bytes.
-                    if(present.TryGetValue(seq,out var existing)){if(existing.Bytes!=byteSize)throw new CloudFailure("REMOTE_PARTS_INVALID");continue;}
+                    // The file is read in order, so a skipped chunk still moves the read position
+                    // past its bytes.
+                    if(present.TryGetValue(seq,out var existing)){if(existing.Bytes!=byteSize)throw new CloudFailure("REMOTE_PARTS_INVALID");file.Position+=byteSize;continue;}
                     NativePart part;
                     var done=0;
                     while(done<byteSize){
@@ -169,7 +168,7 @@ sealed class DesktopQueue
                 if(processing||internalLesson.AudioKey!=run.AudioKey)throw new CloudFailure("UPLOAD_AUDIO_MISSING");
                 var audio=await cloud.VerifyDesktopPlaybackAsync(result.LessonId,manifest.StatusToken,checked((int)original.Bytes),plan.TotalChunks,checksum);
                 var ready=transcript.Latest!=null&&transcript.Silence==null&&(transcript.Latest.QualityFlags??"").Split(',').Any(f=>f.Trim()=="desktop-voice-review-accepted");
-                return updated with{State=audio==ArtifactVerification.Verified&&ready?"done":audio==ArtifactVerification.Missing&&ready?"attention":"uploaded-partial",
+                return updated with{State=audio==ArtifactVerification.Verified&&ready?"done":audio==ArtifactVerification.Missing&&ready?"attention":"uploaded-partial",ResultSeen=ready,
                     NextAttempt=0,ErrorCode=audio==ArtifactVerification.Verified?null:audio==ArtifactVerification.Missing?"UPLOAD_AUDIO_MISSING":ready?"UPLOAD_VERIFICATION_UNAVAILABLE":null};
             }
             catch(CloudFailure error)when(error.Status is 0 or >=500 or 408 or 429||error.Code=="UPLOAD_AUDIO_MISSING")

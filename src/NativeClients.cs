@@ -5,12 +5,12 @@ namespace Calrobex;
 /// </summary>
 internal sealed record NativeRun(string Id, string Status, string Sha256, long? Bytes);
 
-internal sealed record NativePart(int Seq, string Sha256, int Bytes);
+internal sealed record NativePart(int Seq, string Sha256, int Bytes, string? ChecksumSha256 = null);
 
 /// <summary>
 /// One page of uploaded parts; NextAfter is nullable, so no cursor may follow.
 /// </summary>
-internal sealed record NativeChunks(NativePart[] Chunks, int? NextAfter);
+internal sealed record NativeChunks(NativePart[] Parts, int? NextAfter);
 
 internal sealed record NativeJob(string Status);
 

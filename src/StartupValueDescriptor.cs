@@ -1,7 +1,5 @@
 namespace Calrobex;
 
-enum StartupValueKind{String,ExpandString,MultiString,Dword,Binary,None,Other}
-enum StartupRegistration{Missing,Owned,Foreign}
 
 static class StartupValueDescriptor
 {

@@ -116,7 +116,7 @@ internal sealed class WindowsUpdater : IDisposable
                     throw new InvalidDataException("Updater library digest");
             // The library handle is static and loaded once per process; the resolver maps only
             // this import name to it, others fall back to default resolution.
-            if (library == 0)
+            if (library == IntPtr.Zero)
             {
                 library = NativeLibrary.Load(path, assembly,
                     DllImportSearchPath.UseDllDirectoryForDependencies | DllImportSearchPath.System32);
