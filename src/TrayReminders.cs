@@ -41,12 +41,14 @@ internal sealed class TrayReminders : IDisposable
         // Polls microphone use every 2000 ms; uptime feeds the gate with elapsed process time.
         timer = new() { Interval = 2000 };
         uptime = Stopwatch.StartNew();
-        status = new();
+        status = new() { Width = 324, Height = 52, ForeColor = RecorderTheme.Muted,
+            Margin = new(18, 0, 18, 8) };
         this.recording = recording;
         this.startRecording = startRecording;
         this.startFailed = startFailed;
         content.Controls.Add(startupToggle);
         content.Controls.Add(startupStatus);
+        content.Controls.Add(status);
         startupToggle.CheckedChanged += (_, _) =>
         {
             // The updating flag stops programmatic Checked changes in RefreshStartup from writing
