@@ -108,9 +108,9 @@ sealed class DesktopQueue
             var uploaded=present.Values.Sum(x=>(long)x.Bytes);
             if(uploaded>original.Bytes)throw new CloudFailure("REMOTE_PARTS_INVALID");
             var startedBytes=uploaded;
-            // UploadId is saved before any chunk is sent, so the retry path can query the same
-            // upload.
-            Save(original with{State="uploading",UploadId=run.UploadId},false);
+            // UploadId is saved, and kept in original, before any chunk is sent, so the retry path
+            // can query the same upload.
+            Save(original=original with{State="uploading",UploadId=run.UploadId},false);
             using(var file=DesktopFiles.Open(Audio(original.Id),2147483648L,true,false)){
                 file.Position=0;var buffer=new byte[ChunkSize];
                 for(var seq=0;seq<plan.TotalChunks;seq++){
@@ -176,9 +176,9 @@ sealed class DesktopQueue
         }
         catch(CloudFailure error)when(error.Status is 0 or 408 or 429 or >=500&&original.State!="processing")
         {
+            // A failure before the upload started has no upload to query: the item stays for retry.
+            if(original.UploadId==null)return original with{NextAttempt=0,ErrorCode=error.Code};
             try{
-                // The null-forgiving UploadId assumes the failure happened after the save that set
-                // it.
                 var remote=await cloud.GetNativeChunksAsync(original.UploadId!,false);var next=original with{State="uploading",NextAttempt=0,ErrorCode=error.Code};
                 if(checksum!=null&&remote.Parts.Any(x=>x.ChecksumSha256==checksum)){var result=await cloud.WaitNativeDoneAsync(original.UploadId!);await DesktopBackgroundJobs.ClaimNativeResultAsync(cloud,original.UploadId!);await DesktopTransferReports.AssociateResultAsync(cloud,original.UploadId!,result.LessonId);await DesktopTransferReports.CompleteSuccessAsync(cloud,original.UploadId!,remote.Parts.Sum(x=>(long)x.Bytes),result.LessonId,DateTimeOffset.UtcNow);Save(next with{State="done",LessonId=result.LessonId});return Load(Journal(original.Id));}
                 Save(next);return Load(Journal(original.Id));

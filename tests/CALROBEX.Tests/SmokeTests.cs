@@ -1,0 +1,7 @@
+namespace Calrobex.Tests;
+
+public class SmokeTests
+{
+    [Fact]
+    public void Runs() => Assert.Equal(96, new Panel().DeviceDpi);
+}
