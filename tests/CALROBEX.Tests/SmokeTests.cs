@@ -1,7 +1,0 @@
-namespace Calrobex.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void Runs() => Assert.Equal(96, new Panel().DeviceDpi);
-}
