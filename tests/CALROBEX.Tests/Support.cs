@@ -15,8 +15,10 @@ public sealed class StandInCloud : IDisposable
     {
         var root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CALROBEX.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var program = Directory.GetFiles(Path.Combine(root, "stubs/Cloud/bin"), "Cloud.dll", SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        var project = Path.Combine(root, "stubs/Cloud");
+        using (var build = Process.Start("dotnet", $"build \"{project}\" -nologo -v q")!)
+            build.WaitForExit();
+        var program = Path.Combine(project, "bin/Debug/net10.0/Cloud.dll");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
