@@ -71,7 +71,7 @@ internal sealed class TrayApplication : ApplicationContext
         }
         record = Row(new RecorderButton { Primary = true, Svg = "record", Text = "Начать запись", AccessibleName = "Начать запись звука компьютера и микрофона" }, 44);
         waveform = Row(new RecorderWaveform(levels), 56);
-        status = Row(new Label { Text = notice ?? "Готово к записи.", ForeColor = RecorderTheme.Text }, 36);
+        status = Row(new Label { Text = notice ?? "Готово к записи.", ForeColor = RecorderTheme.Text }, 52);
         queueLine = Row(new Label { ForeColor = RecorderTheme.Muted }, 52);
         pair = Row(new RecorderButton { Text = "Подключить аккаунт" }, 40);
         Row(new RecorderButton { Svg = "folder", Text = "Выбрать папку для записей" }, 40).Click += (_, _) => ChooseFolder();

@@ -25,6 +25,14 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
         return await cloud.RedeemPairingAsync();
     }
 
+    async Task<(DesktopCloud Cloud, RecordingTransport Transport, DesktopQueue Queue, string Directory)> PairedQueue()
+    {
+        var (cloud, transport) = Client();
+        await Pair(cloud);
+        var directory = Files.Temporary();
+        return (cloud, transport, new DesktopQueue(directory, cloud), directory);
+    }
+
     /// <summary>A finished recording of the given length, made the way the recorder makes it.</summary>
     static string Record(DesktopQueue queue, string directory, int bytes)
     {
@@ -89,10 +97,7 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
     [Fact]
     public async Task Sync_resumes_an_upload_and_sends_only_the_missing_chunks()
     {
-        var (cloud, transport) = Client();
-        await Pair(cloud);
-        var directory = Files.Temporary();
-        var queue = new DesktopQueue(directory, cloud);
+        var (cloud, transport, queue, directory) = await PairedQueue();
         var id = Record(queue, directory, ChunkSize + 3000);
         var item = Item(directory, id);
         var file = File.ReadAllBytes(Path.Combine(directory, id + ".wav"));
@@ -109,10 +114,7 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
     [Fact]
     public async Task Sync_keeps_a_recording_after_a_server_failure_and_sends_it_on_the_next_try()
     {
-        var (cloud, transport) = Client();
-        await Pair(cloud);
-        var directory = Files.Temporary();
-        var queue = new DesktopQueue(directory, cloud);
+        var (cloud, transport, queue, directory) = await PairedQueue();
         var id = Record(queue, directory, 64000);
         transport.FailNext = "PUT /api/desktop/native/";
 
@@ -126,10 +128,7 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
     [Fact]
     public async Task A_recording_of_another_account_is_counted_and_not_sent_and_an_unreadable_journal_needs_attention()
     {
-        var (cloud, transport) = Client();
-        await Pair(cloud);
-        var directory = Files.Temporary();
-        var queue = new DesktopQueue(directory, cloud);
+        var (cloud, transport, queue, directory) = await PairedQueue();
         var id = Record(queue, directory, 64000);
         File.WriteAllBytes(Path.Combine(directory, id + ".upload.json"), CloudJson.Encode(Item(directory, id) with { OwnerId = "555" }));
         File.WriteAllText(Path.Combine(directory, Guid.NewGuid() + ".upload.json"), "{broken");
