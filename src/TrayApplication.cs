@@ -95,11 +95,11 @@ internal sealed class TrayApplication : ApplicationContext
         menu.Items.Add("Выход", null, async (_, _) => await Exit());
         tray = new NotifyIcon { Text = "CALROBEX", ContextMenuStrip = menu };
         tray.DoubleClick += (_, _) => ShowWindow();
-        ShowTrayFrame(null);
+        ShowTrayFrame(false);
         tray.Visible = true;
 
         frames = new System.Windows.Forms.Timer { Interval = 100 };
-        frames.Tick += (_, _) => { waveform.Invalidate(); ShowTrayFrame(levels.TrayFrame()); };
+        frames.Tick += (_, _) => { waveform.Invalidate(); ShowTrayFrame(true); };
         syncTimer = new System.Windows.Forms.Timer { Interval = 60_000 };
         syncTimer.Tick += async (_, _) => await Sync();
         feedTimer = new System.Windows.Forms.Timer { Interval = 6 * 60 * 60 * 1000 };
@@ -180,16 +180,18 @@ internal sealed class TrayApplication : ApplicationContext
         {
             frames.Stop();
             waveform.Invalidate();
-            ShowTrayFrame(null);
+            ShowTrayFrame(false);
         }
     }
 
     /// <summary>The tray icon: the sign, or while recording the last seven levels as bars.</summary>
-    void ShowTrayFrame(int[]? frame)
+    void ShowTrayFrame(bool recording)
     {
-        var key = frame is null ? -1 : levels.TrayKey;
+        // The frame is drawn again only when its packed levels change.
+        var key = recording ? levels.TrayKey : -1;
         if (key == trayKey && tray.Icon != null) return;
         trayKey = key;
+        var frame = recording ? levels.TrayFrame() : null;
         using var bitmap = new Bitmap(16, 16);
         using (var graphics = Graphics.FromImage(bitmap))
         using (var brush = new SolidBrush(RecorderTheme.Accent))
