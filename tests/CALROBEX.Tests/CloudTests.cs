@@ -90,7 +90,8 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
         var item = Item(directory, id);
         Assert.Equal(("done", null), (item.State, item.ErrorCode));
         Assert.Equal(File.ReadAllBytes(Path.Combine(directory, id + ".wav")), await Audio(cloud, item.LessonId!));
-        Assert.Equal(Guid.Parse(item.LessonId!), Assert.Single(summary.Results!).Id);
+        var result = Assert.Single(summary.Results!);
+        Assert.Equal((Guid.Parse(item.LessonId!), "Finished · 2.2 minutes"), (result.Id, result.Detail));
         Assert.Empty((await queue.Sync()).Results!);
     }
 
