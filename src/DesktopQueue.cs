@@ -214,7 +214,7 @@ sealed class DesktopQueue
                 // here.
                 if(item.OwnerId!=owner){if(item.State!="capturing")pending++;continue;}
                 if(item.State is "done" or "uploaded-partial"){if(item.NextAttempt==0&&!visible){status=await DesktopTransferReports.CountAsync(cloud);visible=status>0;}continue;}
-                if(item.State is not ("recorded" or "uploading" or "processing" or "processing-unknown")||item.NextAttempt>now().ToUnixTimeMilliseconds()){if(item.State is "recorded" or "uploading" or "processing-unknown")pending++;continue;}
+                if(item.State is not ("recorded" or "uploading" or "uploaded" or "processing" or "processing-unknown")||item.NextAttempt>now().ToUnixTimeMilliseconds()){if(item.State is "recorded" or "uploading" or "uploaded" or "processing-unknown")pending++;continue;}
                 try{if(!await DesktopRestore.ReadyAsync(cloud)){next=Math.Min(next,item.NextAttempt+60000);pending++;continue;}}
                 catch(CloudFailure error){
                     var state=item.State is "processing" or "uploaded" or "uploaded-partial" or "processing-unknown"||error.Status is 0 or 408 or 429 or >=500?item.State:"attention";
@@ -229,7 +229,8 @@ sealed class DesktopQueue
                     if(updated.State=="done"){Save(updated);}
                     else Save(updated with{NextAttempt=updated.State switch
                     {
-                        "processing" or "processing-unknown"=>0,
+                        "processing"=>0,
+                        "processing-unknown"=>updated.NextAttempt,
                         "recorded" or "uploading" or "uploaded"=>now().ToUnixTimeMilliseconds()+Random.Shared.Next(950,1050),
                         _=>Math.Max(now().ToUnixTimeMilliseconds()+1000,item.NextAttempt*2)
                     },ErrorCode=updated.ErrorCode??item.ErrorCode});

@@ -9,10 +9,10 @@ sealed class DesktopUpdateGate
     public bool TryBegin(){lock(sync){if(reserved||closed)return false;operations=checked(operations+1);return true;}}
     public void End(){lock(sync){if(operations<=0)throw new InvalidOperationException("Unbalanced desktop operation");operations--;}}
     /// <summary>
-    /// A reservation succeeds only when no operation is running, and it blocks new ones from
-    /// starting.
+    /// A reservation succeeds only when no operation is running and no other reservation holds,
+    /// and it blocks new ones from starting.
     /// </summary>
-    public bool TryReserve(){lock(sync){if(operations!=0||closed)return false;reserved=true;return true;}}
+    public bool TryReserve(){lock(sync){if(operations!=0||reserved||closed)return false;reserved=true;return true;}}
     /// <summary>
     /// Once the gate is closed the reservation stays, so closing cannot be undone.
     /// </summary>

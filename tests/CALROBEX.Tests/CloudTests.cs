@@ -127,6 +127,30 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
     }
 
     [Fact]
+    public async Task Sync_checks_a_lesson_still_processing_again_and_an_unknown_outcome_only_after_a_minute()
+    {
+        var (cloud, transport, queue, directory) = await PairedQueue();
+        var processing = Record(queue, directory, 64000);
+        transport.Fault = new(200, "{\"latest\":{\"status\":1,\"progressStep\":8},\"statusToken\":\"\"}"u8.ToArray());
+        transport.FailNext = "/manifest";
+        await queue.Sync();
+        Assert.Equal("uploaded", Item(directory, processing).State);
+        await new DesktopQueue(directory, cloud, () => DateTimeOffset.UtcNow.AddSeconds(2)).Sync();
+        Assert.Equal("done", Item(directory, processing).State);
+
+        var unknown = Record(queue, directory, 64000);
+        transport.Fault = new(200, "null"u8.ToArray());
+        transport.FailNext = "/complete";
+        await queue.Sync();
+        Assert.Equal(("processing-unknown", "CLOUD_RESPONSE_INVALID"), (Item(directory, unknown).State, Item(directory, unknown).ErrorCode));
+        transport.Requests.Clear();
+        Assert.Equal(1, (await queue.Sync()).Waiting);
+        Assert.DoesNotContain(transport.Requests, request => request.Contains("/api/desktop/native"));
+        await new DesktopQueue(directory, cloud, () => DateTimeOffset.UtcNow.AddSeconds(61)).Sync();
+        Assert.Equal("done", Item(directory, unknown).State);
+    }
+
+    [Fact]
     public async Task A_recording_of_another_account_is_counted_and_not_sent_and_an_unreadable_journal_needs_attention()
     {
         var (cloud, transport, queue, directory) = await PairedQueue();

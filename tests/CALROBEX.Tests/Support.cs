@@ -51,12 +51,13 @@ sealed class MemoryVault : IDeviceVault
     public void Save(CloudVault value) => state = value;
 }
 
-/// <summary>The real transport, with a log of the requests and an optional fault for the next matching one.</summary>
+/// <summary>The real transport, with a log of the requests and an optional fault (an overload unless set) for the next matching one.</summary>
 sealed class RecordingTransport : IDesktopTransport
 {
     readonly BoundedDesktopTransport inner = new();
     public List<string> Requests { get; } = [];
     public string? FailNext { get; set; }
+    public NativeResponse Fault { get; set; } = new(503, "{\"code\":\"OVERLOADED\"}"u8.ToArray());
 
     Task<NativeResponse> IDesktopTransport.SendAsync(HttpRequestMessage request)
     {
@@ -65,7 +66,7 @@ sealed class RecordingTransport : IDesktopTransport
         if (FailNext is { } pattern && line.Contains(pattern))
         {
             FailNext = null;
-            return Task.FromResult(new NativeResponse(503, "{\"code\":\"OVERLOADED\"}"u8.ToArray()));
+            return Task.FromResult(Fault);
         }
         return inner.SendAsync(request);
     }
