@@ -11,7 +11,7 @@ sealed class DesktopQueue
     /// 4 &lt;&lt; 20 is 4,194,304 bytes; the server's plan must use exactly this size or the upload
     /// is refused.
     /// </summary>
-    const int ChunkSize = 4 << 20;
+    internal const int ChunkSize = 4 << 20;
     string directory;
     DesktopCloud cloud;
     readonly Func<DateTimeOffset> now;

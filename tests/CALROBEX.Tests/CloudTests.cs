@@ -8,8 +8,6 @@ namespace Calrobex.Tests;
 /// <summary>Pairing and the upload queue, through DesktopCloud, BoundedDesktopTransport and DesktopQueue, against the stand-in.</summary>
 public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
 {
-    const int ChunkSize = 4 << 20;
-
     (DesktopCloud Cloud, RecordingTransport Transport) Client()
     {
         var transport = new RecordingTransport();
@@ -83,7 +81,7 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
         var (cloud, _) = Client();
         var directory = Files.Temporary();
         var queue = new DesktopQueue(directory, cloud);
-        var id = Record(queue, directory, ChunkSize + 3000);
+        var id = Record(queue, directory, DesktopQueue.ChunkSize + 3000);
         queue.AdoptUnlinked(await Pair(cloud));
 
         var summary = await queue.Sync();
@@ -99,11 +97,11 @@ public class CloudTests(StandInCloud standIn) : IClassFixture<StandInCloud>
     public async Task Sync_resumes_an_upload_and_sends_only_the_missing_chunks()
     {
         var (cloud, transport, queue, directory) = await PairedQueue();
-        var id = Record(queue, directory, ChunkSize + 3000);
+        var id = Record(queue, directory, DesktopQueue.ChunkSize + 3000);
         var item = Item(directory, id);
         var file = File.ReadAllBytes(Path.Combine(directory, id + ".wav"));
         var (run, _) = await cloud.StartNativeUploadAsync(new { mode = "desktop", sizeBytes = item.Bytes, metadata = new { startedAt = item.StartedAt } });
-        var first = file.AsMemory(0, ChunkSize);
+        var first = file.AsMemory(0, DesktopQueue.ChunkSize);
         await cloud.UploadNativeChunkAsync(run.UploadId, 0, first, Convert.ToBase64String(SHA256.Create().ComputeHash(first.ToArray())));
         transport.Requests.Clear();
 
