@@ -1,12 +1,5 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32;
 
 namespace Calrobex;
 

@@ -1,7 +1,3 @@
-using System;
-using System.Linq;
-using System.Threading;
-using System.Windows.Forms;
 namespace Calrobex;
 internal static class Program
 {

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Security.Cryptography;
-using NAudio.Wave;
 namespace Calrobex;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Calrobex;
-
 namespace Calrobex;
 
 /// <summary>Native queue counts with an error code.</summary>

@@ -1,7 +1,4 @@
-using System;
-using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 namespace Calrobex;
 internal sealed class RecorderWaveform : Control
 {

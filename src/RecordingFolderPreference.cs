@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using NAudio.Wave;
 namespace Calrobex;
 
 internal sealed record RecordingFolderPreference(int Schema, string Directory);

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.IO;
-using Microsoft.Win32;
 
 namespace Calrobex;
 
