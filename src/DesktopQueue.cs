@@ -87,7 +87,7 @@ sealed class DesktopQueue
         // Only settled recordings are adopted; a capture still in progress keeps a null owner.
         foreach(var item in Items().Where(x=>x.OwnerId==null&&x.State!="capturing"))Save(item with{OwnerId=owner});
     }
-    object Metadata(QueueItem item)=>new{recordingStack="v1-mediarecorder",sampleRate=16000,mimeType="audio/wav",deviceLabel="desktop-system-mic",quality="desktop-pcm16-v1",startedAt=item.StartedAt,interrupted=item.Interrupted};
+    object Metadata(QueueItem item)=>new{recordingStack="v1-mediarecorder",sampleRate=AudioTimeline.Rate,mimeType="audio/wav",deviceLabel="desktop-system-mic",quality="desktop-pcm16-v1",startedAt=item.StartedAt,interrupted=item.Interrupted};
     async Task<QueueItem> Upload(QueueItem original)
     {
         // This lives outside the try so the retry handler can tell whether the last chunk reached

@@ -10,7 +10,7 @@ sealed class DpapiDeviceVault:IDeviceVault
     /// <summary>
     /// Fixed entropy means only this app, running as this user, can decrypt the file.
     /// </summary>
-    static readonly byte[] Entropy=Encoding.UTF8.GetBytes("calrobex.desktop.credentials.production.v1");
+    static readonly byte[] Entropy=Encoding.UTF8.GetBytes(DesktopProduct.CredentialEntropy);
     readonly string path;
     public DpapiDeviceVault(string directory){DesktopFiles.Initialize(directory);path=Path.Combine(directory,"device.dpapi");}
     public CloudVault Load()

@@ -5,7 +5,7 @@ internal static class Program
     private static void Main(string[] args)
     {
         // The named mutex in the session-local namespace keeps one copy per user session.
-        var mutex = new Mutex(true, "Local\\CALROBEX", out var created);
+        var mutex = new Mutex(true, DesktopProduct.MutexName, out var created);
         try
         {
             // A second copy exits here, leaving the running instance alone.
@@ -14,6 +14,6 @@ internal static class Program
             using TrayApplication context = new(args.Contains("--background", StringComparer.Ordinal));
             Application.Run(context);
         }
-        finally { mutex?.Dispose(); }
+        finally { mutex.Dispose(); }
     }
 }

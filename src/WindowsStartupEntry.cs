@@ -69,7 +69,7 @@ internal sealed class WindowsStartupEntry : IStartupEntry
     {
         var local = Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData);
-        var command = AutostartPolicy.InstalledCommand(Environment.ProcessPath, local, true);
+        var command = AutostartPolicy.InstalledCommand(Environment.ProcessPath, local, DesktopProduct.Production);
         if (command is null) return null;
         // Walks from the executable up to the drive root; if any step is a reparse point,
         // autostart is refused and null is returned.
