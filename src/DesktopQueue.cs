@@ -104,7 +104,7 @@ sealed class DesktopQueue
             // Parts that already exist on the server are skipped. A server-side failure while
             // listing them only means everything is sent again.
             try{var remote=await cloud.GetNativeChunksAsync(run.UploadId,false);foreach(var part in remote.Parts.Where(x=>x.Seq>=0&&x.Seq<plan.TotalChunks))present[part.Seq]=part;}
-            catch(CloudFailure e)when(e.Server is true){present.Clear();}
+            catch(CloudFailure e)when(e.Server){present.Clear();}
             var uploaded=present.Values.Sum(x=>(long)x.Bytes);
             if(uploaded>original.Bytes)throw new CloudFailure("REMOTE_PARTS_INVALID");
             var startedBytes=uploaded;
@@ -120,7 +120,6 @@ sealed class DesktopQueue
                     // The file is read in order, so a skipped chunk still moves the read position
                     // past its bytes.
                     if(present.TryGetValue(seq,out var existing)){if(existing.Bytes!=byteSize)throw new CloudFailure("REMOTE_PARTS_INVALID");file.Position+=byteSize;continue;}
-                    NativePart part;
                     var done=0;
                     while(done<byteSize){
                         // ReadAsync can return fewer bytes than requested, so the loop keeps
@@ -130,7 +129,7 @@ sealed class DesktopQueue
                         done+=read;
                     }
                     checksum=Convert.ToBase64String(SHA256.HashData(buffer.AsSpan(0,byteSize)));
-                    part=(await cloud.UploadNativeChunkAsync(run.UploadId,seq,buffer.AsMemory(0,byteSize),checksum)).Part;
+                    var part=(await cloud.UploadNativeChunkAsync(run.UploadId,seq,buffer.AsMemory(0,byteSize),checksum)).Part;
                     // The server echoes the checksum under one of two field names; either one must
                     // match.
                     if(!(part.Sha256==checksum||part.ChecksumSha256==checksum))throw new CloudFailure("REMOTE_PARTS_INVALID");
@@ -149,7 +148,7 @@ sealed class DesktopQueue
             await cloud.CompleteNativeUploadAsync(run.UploadId);
             ProcessingSnapshot result;
             try{result=await cloud.WaitNativeDoneAsync(run.UploadId);}
-            catch(CloudFailure error){await cloud.RequestNativeTranscribeAsync(run.UploadId);result=await cloud.WaitNativeDoneAsync(run.UploadId);}
+            catch(CloudFailure){await cloud.RequestNativeTranscribeAsync(run.UploadId);result=await cloud.WaitNativeDoneAsync(run.UploadId);}
             await DesktopBackgroundJobs.ClaimNativeResultAsync(cloud,run.UploadId);
             await DesktopTransferReports.AssociateResultAsync(cloud,run.UploadId,result.LessonId);
             await DesktopTransferReports.CompleteSuccessAsync(cloud,run.UploadId,startedBytes,result.LessonId,startedAt);
