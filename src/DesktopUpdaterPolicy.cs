@@ -35,8 +35,8 @@ static class DesktopUpdaterPolicy
         // argument.
         if(Parse((string?)enclosure.Attribute(Sparkle+"version"))is not{} candidate||candidate<=installed||
             (string?)enclosure.Attribute(Sparkle+"os")!="windows"||(string?)enclosure.Attribute(Sparkle+"installerArguments")!="/USTNOUPDATE")return false;
-        var item_version=(string?)item.Element(Sparkle+"version");
-        if(item_version!=null&&item_version!=(string?)enclosure.Attribute(Sparkle+"version"))return false;
+        var itemVersion=(string?)item.Element(Sparkle+"version");
+        if(itemVersion!=null&&itemVersion!=(string?)enclosure.Attribute(Sparkle+"version"))return false;
         if(!long.TryParse((string?)enclosure.Attribute("length"),NumberStyles.None,CultureInfo.InvariantCulture,out var length)||length<=0||length>512L*1024*1024)return false;
         var rawUrl=(string?)enclosure.Attribute("url");
         // The download must be a default-port https URL on the feed's own host, named by 64 hex
