@@ -178,8 +178,8 @@ sealed class DesktopQueue
             // A failure before the upload started has no upload to query: the item stays for retry.
             if(original.UploadId==null)return original with{NextAttempt=0,ErrorCode=error.Code};
             try{
-                var remote=await cloud.GetNativeChunksAsync(original.UploadId!,false);var next=original with{State="uploading",NextAttempt=0,ErrorCode=error.Code};
-                if(checksum!=null&&remote.Parts.Any(x=>x.ChecksumSha256==checksum)){var result=await cloud.WaitNativeDoneAsync(original.UploadId!);await DesktopBackgroundJobs.ClaimNativeResultAsync(cloud,original.UploadId!);await DesktopTransferReports.AssociateResultAsync(cloud,original.UploadId!,result.LessonId);await DesktopTransferReports.CompleteSuccessAsync(cloud,original.UploadId!,remote.Parts.Sum(x=>(long)x.Bytes),result.LessonId,DateTimeOffset.UtcNow);Save(next with{State="done",LessonId=result.LessonId});return Load(Journal(original.Id));}
+                var remote=await cloud.GetNativeChunksAsync(original.UploadId,false);var next=original with{State="uploading",NextAttempt=0,ErrorCode=error.Code};
+                if(checksum!=null&&remote.Parts.Any(x=>x.ChecksumSha256==checksum)){var result=await cloud.WaitNativeDoneAsync(original.UploadId);await DesktopBackgroundJobs.ClaimNativeResultAsync(cloud,original.UploadId);await DesktopTransferReports.AssociateResultAsync(cloud,original.UploadId,result.LessonId);await DesktopTransferReports.CompleteSuccessAsync(cloud,original.UploadId,remote.Parts.Sum(x=>(long)x.Bytes),result.LessonId,DateTimeOffset.UtcNow);Save(next with{State="done",LessonId=result.LessonId});return Load(Journal(original.Id));}
                 Save(next);return Load(Journal(original.Id));
             }
             catch(Exception e)when(e is IOException or UnauthorizedAccessException or NotSupportedException)
