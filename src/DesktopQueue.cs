@@ -244,7 +244,7 @@ sealed class DesktopQueue
             return new(pending,owner==null?Items().Count(x=>x.State!="capturing"&&x.OwnerId==null):0,
                 Items().Count(x=>x.OwnerId!=null&&x.OwnerId!=owner),
                 Volatile.Read(ref unreadable),lastError,owner!=null,visible,status.Value,
-                results.Select(x=>x.LessonId!=null&&Guid.TryParse(x.LessonId,out var lessonId)?new LessonPreview(lessonId,"Transcript ready",x.StartedAt,"Finished · "+(x.Bytes/32000d/60).ToString("0.0")+" minutes","done"):null).OfType<LessonPreview>().ToArray());
+                results.Select(x=>x.LessonId!=null&&Guid.TryParse(x.LessonId,out var lessonId)?new LessonPreview(lessonId,"Transcript ready",x.StartedAt,"Finished · "+(x.Bytes/(AudioTimeline.Rate*2d)/60).ToString("0.0")+" minutes","done"):null).OfType<LessonPreview>().ToArray());
         }
         finally{sync.Release();}
     }

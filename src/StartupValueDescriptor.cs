@@ -1,6 +1,5 @@
 namespace Calrobex;
 
-
 static class StartupValueDescriptor
 {
     /// <summary>
